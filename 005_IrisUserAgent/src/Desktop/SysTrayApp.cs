@@ -380,7 +380,7 @@ namespace IrisUserAgent
             }
             else if (ex is ApplicationException)
             {
-                ClockWindow.SetStatus(ClockWindow.ClockWindowStatus.NONE);
+                ClockWindow.SetStatus(ClockWindow.ClockWindowStatus.IsError);
 
                 var title = "Exception";
                 if (ex is ApplicationInfoException)
@@ -405,7 +405,7 @@ namespace IrisUserAgent
             }
             else
             {
-                ClockWindow.SetStatus(ClockWindow.ClockWindowStatus.NONE);
+                ClockWindow.SetStatus(ClockWindow.ClockWindowStatus.IsError);
 
                 var msg = Utilities.GetExceptionMessage(ex, false);
                 if (!_isUserInAdminGroup)
@@ -636,7 +636,7 @@ namespace IrisUserAgent
             }
         }
 
-        private void SetConfiguration(AppSettings appSettings)
+        private void SetConfiguration(Entities.AppSettings appSettings)
         {
             _defaultLogger.Trace("BEGIN SetConfiguration(Entities.AppSettings appSettings)");
 

@@ -13,7 +13,7 @@ namespace IrisUserAgent.Iris
 {
     public class IrisApiClient
     {
-        private readonly AppSettings _appSettings;
+        private readonly Entities.AppSettings _appSettings;
 
         private readonly string _configClientId;
         private readonly string _configClientSecret;
@@ -40,7 +40,7 @@ namespace IrisUserAgent.Iris
 
         private int _authorizationExpirationThresholdSeconds = 30;
 
-        public IrisApiClient(AppSettings appSettings, int authenticationTimeoutMinutes)
+        public IrisApiClient(Entities.AppSettings appSettings, int authenticationTimeoutMinutes)
         {
             if (string.IsNullOrEmpty(appSettings.IrisBaseUrl) || string.IsNullOrEmpty(appSettings.IrisClientId) || string.IsNullOrEmpty(appSettings.IrisClientSecret))
             {

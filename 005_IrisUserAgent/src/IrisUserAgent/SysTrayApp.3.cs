@@ -511,7 +511,7 @@ namespace IrisUserAgent
                 catch
                 { }
 
-                IrisUserAgentInterop.ClockWindow.SetStatus(IrisUserAgentInterop.ClockWindow.ClockWindowStatus.Inactive);
+                IrisUserAgentInterop.ClockWindow.SetStatus(IrisUserAgentInterop.ClockWindow.ClockWindowStatus.IsDisposed);
 
                 _defaultLogger.Trace("Dispose");
             }
@@ -526,12 +526,12 @@ namespace IrisUserAgent
             try
             {
                 var clockVisibilityStatus = IrisUserAgentInterop.ClockWindow.GetVisibilityStatus();
-                if (clockVisibilityStatus == IrisUserAgentInterop.ClockWindow.ClockVisibilityStatus.Hidden)
+                if (clockVisibilityStatus == IrisUserAgentInterop.ClockWindow.ClockVisibilityStatus.IsUninitialized)
                     BLL.Utilities.ShowClock(_configAgentClockScalingFactor, _configAgentDarkMode);
-                else if (clockVisibilityStatus == IrisUserAgentInterop.ClockWindow.ClockVisibilityStatus.Normal)
-                    IrisUserAgentInterop.ClockWindow.SetVisibilityStatus(IrisUserAgentInterop.ClockWindow.ClockVisibilityStatus.Minimal);
+                else if (clockVisibilityStatus == IrisUserAgentInterop.ClockWindow.ClockVisibilityStatus.IsVisible)
+                    IrisUserAgentInterop.ClockWindow.SetVisibilityStatus(IrisUserAgentInterop.ClockWindow.ClockVisibilityStatus.IsHidden);
                 else
-                    IrisUserAgentInterop.ClockWindow.SetVisibilityStatus(IrisUserAgentInterop.ClockWindow.ClockVisibilityStatus.Normal);
+                    IrisUserAgentInterop.ClockWindow.SetVisibilityStatus(IrisUserAgentInterop.ClockWindow.ClockVisibilityStatus.IsVisible);
             }
             catch (Exception ex)
             {

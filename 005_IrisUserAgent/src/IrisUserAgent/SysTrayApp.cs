@@ -159,7 +159,7 @@ namespace IrisUserAgent
         {
             try
             {
-                _isUserInAdminGroup = ProcessInfo.IsUserInAdminGroup();
+                _isUserInAdminGroup = BLL.ProcessInfo.IsUserInAdminGroup();
             }
             catch
             {
@@ -278,7 +278,7 @@ namespace IrisUserAgent
             {
                 Entities.AppSettings appSettings = BLL.AppSettings.GetAppSettings(true, true, _iniIrisApiUrlExcludedDomains);
 
-                if (_allowOpenSettingsWizard && _openSettingsWizard && _isUserInAdminGroup && ProcessInfo.IsRunAsAdmin())
+                if (_allowOpenSettingsWizard && _openSettingsWizard && _isUserInAdminGroup && BLL.ProcessInfo.IsRunAsAdmin())
                 {
                     OpenSettingsWiz();
                     return;
@@ -298,7 +298,7 @@ namespace IrisUserAgent
                     if (_openSettings)
                     {
                         // Check if running as administrator
-                        if (_isUserInAdminGroup && ProcessInfo.IsRunAsAdmin())
+                        if (_isUserInAdminGroup && BLL.ProcessInfo.IsRunAsAdmin())
                         {
                             await OpenSettingsAsync(null);
                         }
@@ -337,7 +337,7 @@ namespace IrisUserAgent
                             _defaultLogger.Info($"Due to connectivity issues agent is set on-hold until {((DateTime)_postponeProcessingIntervalUntil).ToString("dd.MM.yyyy HH:mm:ss")}.");
                         }
 
-                        ClockWindow.SetStatus(ClockWindowStatus.Unknown);
+                        ClockWindow.SetStatus(ClockWindowStatus.IsOffline);
                         _intervalTimer = new System.Timers.Timer(_INTERVALTIMESECONDS);
                         _intervalTimer.Elapsed += OnIntervalTimer_Elapsed;
                         _intervalTimer.Start();
@@ -374,7 +374,7 @@ namespace IrisUserAgent
                                     _defaultLogger.Info($"Due to connectivity issues agent is set on-hold until {((DateTime)_postponeProcessingIntervalUntil).ToString("dd.MM.yyyy HH:mm:ss")}.");
                                 }
 
-                                ClockWindow.SetStatus(ClockWindowStatus.Unknown);
+                                ClockWindow.SetStatus(ClockWindowStatus.IsOffline);
                                 _intervalTimer = new System.Timers.Timer(_INTERVALTIMESECONDS);
                                 _intervalTimer.Elapsed += OnIntervalTimer_Elapsed;
                                 _intervalTimer.Start();
@@ -529,7 +529,7 @@ namespace IrisUserAgent
                 }
                 else
                 {
-                    if (_allowOpenSettingsWizard && _isUserInAdminGroup && ProcessInfo.IsRunAsAdmin())
+                    if (_allowOpenSettingsWizard && _isUserInAdminGroup && BLL.ProcessInfo.IsRunAsAdmin())
                     {
                         //Initial opening of wizard if no config is found
                         OpenSettingsWiz();

@@ -12,13 +12,9 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 using IrisUserAgent.BLL;
-using IrisUserAgent.Config;
 using IrisUserAgent.Entities;
 using IrisUserAgent.Exceptions;
 using IrisUserAgent.Properties;
-using IrisUserAgent.Resources;
-using IrisUserAgent.ServiceInterface;
-using IrisUserAgent.UI;
 
 using Microsoft.Win32;
 
@@ -189,7 +185,7 @@ namespace IrisUserAgent
             return isMatching;
         }
 
-        private async void OnIntervalTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        private async Task OnIntervalTimerAsync()
         {
             _lastRun = System.DateTime.Now;
 

@@ -13,13 +13,10 @@ using CefSharp;
 using IrisUserAgent.Entities;
 using CefSharp.WinForms;
 using System.Net.Http;
-using IrisUserAgent.Utils;
 using IrisUserAgent.Exceptions;
 using System.Diagnostics;
 using NLog;
-using IrisUserAgent.DB;
 using System.DirectoryServices.AccountManagement;
-using IrisUserAgent.Config;
 using System.Threading.Tasks;
 using System.Data.SqlClient;
 using System.ServiceProcess;
@@ -31,12 +28,8 @@ using Microsoft.Win32;
 using IrisUserAgent.BLL;
 using System.Dynamic;
 using IrisUserAgentInterop;
-using INIFileParser.Model;
 using IrisUserAgent.Forms;
-using IrisUserAgent.Helper;
-using WindowOps = IrisUserAgent.BLL.WindowOps;
 using System.Security.Cryptography;
-using IrisUserAgent.Entities.Enums;
 
 namespace IrisUserAgent
 {

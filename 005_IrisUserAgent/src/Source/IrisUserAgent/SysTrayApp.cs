@@ -1,17 +1,13 @@
 using CefSharp;
 using CefSharp.WinForms;
-using DirectoryOperations;
-using INIFileParser;
 using IrisProtectedConfigurationProvider;
 using IrisUserAgent.BLL;
-using IrisUserAgent.Controls;
 using IrisUserAgent.Entities;
 using IrisUserAgent.Exceptions;
 using IrisUserAgent.Properties;
 using IrisUserAgentInterop;
 using IrisUserAgentInterop.Entities;
 using Microsoft.Win32;
-using Microsoft.WindowsAPICodePack.Taskbar;
 using NLog;
 using RestSharp;
 using System;
@@ -83,12 +79,12 @@ namespace IrisUserAgent
                 else if (!Utilities.CheckConnectedState())
                 {
                     // internet connection currently down, could be disconnected?
-                    if (clockWindowStatus == ClockWindowStatus.Checking)
+                    if (clockWindowStatus == ClockWindowStatus.IsOnline)
                     {
                         Utilities.ShowNotification(_trayIcon, 21000, "Offline?", "Please check your network connection.", ToolTipIcon.Warning, "");
                     }
 
-                    ClockWindow.SetStatus(ClockWindowStatus.Offline);
+                    ClockWindow.SetStatus(ClockWindowStatus.IsOffline);
 
                     // keep track of first occurence of this state
                     if (_agentOfflineSince == null)
@@ -112,7 +108,7 @@ namespace IrisUserAgent
                     {
                         _defaultLogger.Error(pingException);
 
-                        if (clockWindowStatus == ClockWindowStatus.Checking)
+                        if (clockWindowStatus == ClockWindowStatus.IsOnline)
                         {
                             Utilities.ShowNotification(_trayIcon, 21000, "Connectivity Issues", "Sorry, communication with IRIS server could not be established.", ToolTipIcon.Warning, "");
                         }
@@ -124,7 +120,7 @@ namespace IrisUserAgent
                             _defaultLogger.Info($"Due to connectivity issues agent is set on-hold until {_postponeProcessingIntervalUntil.Value.ToString("dd.MM.yyyy HH:mm:ss")}.");
                         }
 
-                        ClockWindow.SetStatus(ClockWindowStatus.Offline);
+                        ClockWindow.SetStatus(ClockWindowStatus.IsOffline);
 
                         // keep track of first occurence of this state
                         if (_agentOfflineSince == null)
@@ -136,7 +132,7 @@ namespace IrisUserAgent
                     }
 
                     // save clock window status
-                    ClockWindow.SetStatus(ClockWindowStatus.Checking);
+                    ClockWindow.SetStatus(ClockWindowStatus.IsOnline);
 
                     // react to clock window actions
                     ClockWindowActions? clockWindowActions = ClockWindow.GetAction();
@@ -144,10 +140,10 @@ namespace IrisUserAgent
                     {
                         switch (clockWindowActions.Value)
                         {
-                            case ClockWindowActions.Logoff:
-                                await HandleEndSessionAsync(evenWhenDisabled: false, ignoreStealth: false);
+                            case ClockWindowActions.EndSession:
+                                await HandleEndSessionAsync(showDialog: false, forcedByRule: false);
                                 return;
-                            case ClockWindowActions.Rtoken:
+                            case ClockWindowActions.StartAuthentication:
                                 ClockWindow.SetAction(null);
 
                                 // skip any countdown
@@ -179,7 +175,7 @@ namespace IrisUserAgent
                                 // agent was postponed, reset in any case
                                 agentPostponedOccured = true;
 
-                                HandleResetAgent(ResetReason.ByPostponeFinished, showNotification: false);
+                                HandleResetAgent(ResetReason.ByPostponeFinished, restartTimer: false);
                             }
                             else
                             {
@@ -350,7 +346,7 @@ namespace IrisUserAgent
                         {
                             // check if clock window requested to end the session for this booking
                             ClockWindowActions? requestedClockWindowAction = ClockWindow.GetAction();
-                            if (_currentAuthUser != null && requestedClockWindowAction != ClockWindowActions.Logoff)
+                            if (_currentAuthUser != null && requestedClockWindowAction != ClockWindowActions.EndSession)
                             {
                                 // we have logged in user and current booking
                                 ClockInfo clockInfo = new ClockInfo();
@@ -468,7 +464,7 @@ namespace IrisUserAgent
                                     }
 
                                     // just reset agent to remove any past exception status
-                                    HandleResetAgent(ResetReason.ByWrongBooking, showNotification: true);
+                                    HandleResetAgent(ResetReason.ByWrongBooking, restartTimer: true);
 
                                     return;
                                 }
@@ -482,7 +478,7 @@ namespace IrisUserAgent
                                         {
                                             if (IsMatchingUserOrOperator(latestValidBooking, _currentAuthUser.Id) == true)
                                             {
-                                                HandleResetAgent(ResetReason.ByWrongBooking, showNotification: true);
+                                                HandleResetAgent(ResetReason.ByWrongBooking, restartTimer: true);
 
                                                 return;
                                             }
@@ -715,7 +711,7 @@ namespace IrisUserAgent
                                             }
                                             finally
                                             {
-                                                MyIrisLoginFormController.Current.MinimizeLoginForm(showTaskbarIcon: this._postponeProcessingIntervalUntil != null);
+                                                MyIrisLoginFormController.Current.MinimizeLoginForm(enforceMinimize: this._postponeProcessingIntervalUntil != null);
                                             }
 
                                         }, uiTaskScheduler);
@@ -737,11 +733,11 @@ namespace IrisUserAgent
                     }
                     else if (ex is EndSessionException)
                     {
-                        await HandleEndSessionAsync(evenWhenDisabled: false, ignoreStealth: true);
+                        await HandleEndSessionAsync(showDialog: false, forcedByRule: true);
                     }
                     else
                     {
-                        ClockWindow.SetStatus(ClockWindowStatus.Inactive);
+                        ClockWindow.SetStatus(ClockWindowStatus.IsDisposed);
 
                         Utilities.ShowNotification(this._trayIcon, _SHOWBALOONTIMEOUT, "Exception", Utilities.GetExceptionMessage(ex), ToolTipIcon.Error, "");
 
@@ -749,7 +745,7 @@ namespace IrisUserAgent
                         if (ex is ApplicationException)
                         {
                             // reset agent
-                            HandleResetAgent(ResetReason.ByException, showNotification: true);
+                            HandleResetAgent(ResetReason.ByException, restartTimer: true);
                         }
                         else
                         {

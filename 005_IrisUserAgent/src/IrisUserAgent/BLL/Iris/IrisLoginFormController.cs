@@ -62,7 +62,7 @@ namespace IrisUserAgent.Iris {
 
         public bool SettingsInitialized => Cef.IsInitialized;
 
-        public void InitializeSettings(string loggingLevel, AppSettings appSettings) {
+        public void InitializeSettings(string loggingLevel, Entities.AppSettings appSettings) {
             if (!Cef.IsInitialized) {
                 var settings = new CefSharp.WinForms.CefSettings();
                 settings.LogFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IrisUserAgent", "CefSharp.log");
