@@ -48,6 +48,8 @@ namespace IrisWatchdogService.BLL
             {
                 var rawXml = appSettingsSecInfo.GetRawXml();
                 var xDoc = XDocument.Parse(rawXml);
+                if (xDoc.Root.Element("EncryptedData") != null) // Mono returns a protected section's encrypted XML: use its decrypted settings
+                    xDoc = new XDocument(new XElement("appSettings", intcon.AppSettings.Settings.AllKeys.Select(k => new XElement("add", new XAttribute("key", k), new XAttribute("value", intcon.AppSettings.Settings[k].Value)))));
 
                 var iris_domainNode    = xDoc.Descendants("add").Where(p => p.Attribute("key").Value == "auth0:Domain").FirstOrDefault();
                 var iris_clientIdNode  = xDoc.Descendants("add").Where(p => p.Attribute("key").Value == "auth0:ClientId").FirstOrDefault();

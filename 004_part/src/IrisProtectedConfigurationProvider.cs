@@ -77,7 +77,7 @@ namespace IrisProtectedConfigurationProvider
         #region Utility Methods
         static private void CheckRestriction(Assembly calling)
         {
-            if (!calling.FullName.Equals("IrisProtectedConfigurationProvider, Version=1.0.0.0, Culture=neutral, PublicKeyToken=33f84f83c9a4f91e") &&
+            if (!calling.FullName.Equals("IrisProtectedConfigurationProvider, Version=1.0.0.0, Culture=neutral, PublicKeyToken=19732a46eb70a635") &&
                 !calling.FullName.StartsWith("IrisUserAgent,"))
                 throw new InvalidOperationException("Operation is not valid due to the current state of the object.", new ApplicationException("Calling assembly is '" + calling.FullName + "'."));
         }
@@ -122,7 +122,7 @@ namespace IrisProtectedConfigurationProvider
         static private void CheckRestriction(Assembly calling)
         {
             if (!calling.FullName.StartsWith("System.Configuration,") &&
-                !calling.FullName.Equals("IrisProtectedConfigurationProvider, Version=1.0.0.0, Culture=neutral, PublicKeyToken=33f84f83c9a4f91e"))
+                !calling.FullName.Equals("IrisProtectedConfigurationProvider, Version=1.0.0.0, Culture=neutral, PublicKeyToken=19732a46eb70a635"))
                 throw new InvalidOperationException("Operation is not valid due to the current state of the object.", new ApplicationException("Calling assembly is '" + calling.FullName + "'."));
         }
     }

@@ -27,6 +27,8 @@ namespace IrisUserAgent.BLL
             var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
 
             var doc = XDocument.Parse(config.GetSection("appSettings").SectionInformation.GetRawXml());
+            if (doc.Root.Element("EncryptedData") != null) // Mono returns a protected section's encrypted XML: use its decrypted settings
+                doc = new XDocument(new XElement("appSettings", config.AppSettings.Settings.AllKeys.Select(k => new XElement("add", new XAttribute("key", k), new XAttribute("value", config.AppSettings.Settings[k].Value)))));
             var iris_baseUrl = doc.Descendants("add").Where(p => p.Attribute("key").Value == "iris:BaseUrl").FirstOrDefault();
             var iris_apiUrl = doc.Descendants("add").Where(p => p.Attribute("key").Value == "iris:ApiUrl").FirstOrDefault();
             var iris_apiUrlExcludedDomains = doc.Descendants("add").Where(p => p.Attribute("key").Value == "iris:ApiUrlExcludedDomains").FirstOrDefault();

@@ -183,6 +183,7 @@ namespace IrisUserAgent
             _trayIcon.ContextMenu = _trayMenu;
             _trayIcon.Visible = true;
 
+            ShowInTaskbar = false; // set before the handle exists: Mono calls OnLoad again when the handle is recreated
             BLL.Utilities.MainForm = this;
             BLL.Utilities.TrayIcon = _trayIcon;
         }
@@ -201,8 +202,8 @@ namespace IrisUserAgent
         protected override async void OnLoad(EventArgs e)
         {
             Visible = false;
-            ShowInTaskbar = false;
             base.OnLoad(e);
+            BeginInvoke(new Action(() => Visible = false)); // Mono shows the form once OnLoad has returned
 
             try
             {

@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("IrisProtectedConfigurationProvider")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+e2ce40b366ac71703ff160d87b87a60b9df1da89")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+b9a631a662016fd3f9b30972835a383097ca2297")]
 [assembly: System.Reflection.AssemblyProductAttribute("IrisProtectedConfigurationProvider")]
 [assembly: System.Reflection.AssemblyTitleAttribute("IrisProtectedConfigurationProvider")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]

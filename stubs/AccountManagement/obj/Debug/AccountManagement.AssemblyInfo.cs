@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("System.DirectoryServices.AccountManagement")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("4.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+e2ce40b366ac71703ff160d87b87a60b9df1da89")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+b9a631a662016fd3f9b30972835a383097ca2297")]
 [assembly: System.Reflection.AssemblyProductAttribute("System.DirectoryServices.AccountManagement")]
 [assembly: System.Reflection.AssemblyTitleAttribute("System.DirectoryServices.AccountManagement")]
 [assembly: System.Reflection.AssemblyVersionAttribute("4.0.0.0")]
