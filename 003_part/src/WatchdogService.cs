@@ -93,7 +93,7 @@ namespace IrisWatchdogService
 
         private void EndBookingNow(Guid bookingGuid)
         {
-            string apiUrl = _appSettings.IrisApiUrl;
+            string apiUrl = string.IsNullOrEmpty(_appSettings.IrisApiUrl) ? _appSettings.IrisBaseUrl : _appSettings.IrisApiUrl;
             foreach (string domain in (_appSettings.IrisApiUrlExcludedDomains ?? string.Empty).Split(',').Select(p => p.Trim()))
             {
                 if (!string.IsNullOrEmpty(domain) && _appSettings.IrisBaseUrl.Contains("://" + domain))

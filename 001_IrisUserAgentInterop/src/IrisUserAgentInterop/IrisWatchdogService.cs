@@ -59,10 +59,17 @@ namespace IrisUserAgentInterop
                     {
                         // Enable access from non-admin users
                         var pipeSecurity = new PipeSecurity();
-                        pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
-                            PipeAccessRights.ReadWrite, AccessControlType.Allow));
-                        pipeSecurity.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().Owner,
-                            PipeAccessRights.FullControl, AccessControlType.Allow));
+                        try
+                        {
+                            pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
+                                PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                            pipeSecurity.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().Owner,
+                                PipeAccessRights.FullControl, AccessControlType.Allow));
+                        }
+                        catch (NotImplementedException)
+                        {
+                            pipeSecurity = null; // Mono has no Windows ACLs (WindowsIdentity.Owner): the pipe's access follows the file mode
+                        }
 
                         while (!_cts.Token.IsCancellationRequested)
                         {
