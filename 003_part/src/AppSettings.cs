@@ -137,7 +137,7 @@ namespace IrisWatchdogService.BLL
             {
                 appSettings.WebProxyEnabled = proxySection.Enabled;
                 appSettings.WebProxyAddress         = (proxySection.Proxy.ProxyAddress != null)     ? proxySection.Proxy.ProxyAddress.ToString()    : string.Empty;
-                appSettings.WebProxyScriptLocation  = (proxySection.Proxy.ScriptLocation != null)   ? proxySection.Proxy.ScriptLocation.AbsoluteUri : string.Empty;
+                appSettings.WebProxyScriptLocation  = (proxySection.Proxy.ScriptLocation?.IsAbsoluteUri == true) ? proxySection.Proxy.ScriptLocation.AbsoluteUri : string.Empty; // Mono reads an empty scriptLocation as a relative URI
                 
                 appSettings.WebProxyAutoDetect      = proxySection.Proxy.AutoDetect     == System.Net.Configuration.ProxyElement.AutoDetectValues.True ? true : false;
                 appSettings.WebProxySystemDefault   = proxySection.Proxy.UseSystemDefault == System.Net.Configuration.ProxyElement.UseSystemDefaultValues.True ? true : false;

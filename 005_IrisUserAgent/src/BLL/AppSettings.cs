@@ -144,7 +144,7 @@ namespace IrisUserAgent.BLL
                 settings.WebProxyAddress = currentProxyConfig.Proxy.ProxyAddress != null ? currentProxyConfig.Proxy.ProxyAddress.ToString() : string.Empty;
                 settings.WebProxyAutoDetect = currentProxyConfig.Proxy.AutoDetect == ProxyElement.AutoDetectValues.True ? true : false;
                 settings.WebProxySystemDefault = currentProxyConfig.Proxy.UseSystemDefault == ProxyElement.UseSystemDefaultValues.True ? true : false;
-                settings.WebProxyScriptLocation = currentProxyConfig.Proxy.ScriptLocation != null ? currentProxyConfig.Proxy.ScriptLocation.AbsoluteUri : string.Empty;
+                settings.WebProxyScriptLocation = currentProxyConfig.Proxy.ScriptLocation?.IsAbsoluteUri == true ? currentProxyConfig.Proxy.ScriptLocation.AbsoluteUri : string.Empty; // Mono reads an empty scriptLocation as a relative URI
                 if (currentProxyConfig.Proxy.BypassOnLocal == ProxyElement.BypassOnLocalValues.True)
                 {
                     if (showWarnings)
@@ -545,7 +545,7 @@ namespace IrisUserAgent.BLL
                     }
                 }
             }
-            config.Save(ConfigurationSaveMode.Modified, true);
+            // SaveAppSettings saves this configuration with the other settings: Mono drops appSettings when the same configuration is saved twice
             ConfigurationManager.RefreshSection("system.net/defaultProxy");
         }
 

@@ -399,7 +399,7 @@ namespace IrisUserAgent
             }
             else
             {
-                dispatcher.Invoke(new Action(async delegate
+                dispatcher.Invoke((Delegate)new Action(async delegate // the cast binds the overload that Mono has too (it lacks Invoke(Action))
                 {
                     await OpenSettingsInternalAsync(downloadSettings);
                 }));
@@ -438,7 +438,7 @@ namespace IrisUserAgent
             }
             else
             {
-                dispatcher.Invoke(new Action(delegate
+                dispatcher.Invoke((Delegate)new Action(delegate // the cast binds the overload that Mono has too (it lacks Invoke(Action))
                 {
                     OpenSettingsWizInternal();
                 }));
