@@ -542,7 +542,7 @@ namespace IrisUserAgent
                     if (!doExitAppImmediately)
                     {
                         ActionTimer callingTimer = new ActionTimer();
-                        callingTimer.Execute(() => Application.Exit(), _SHOWBALOONTIMEOUT);
+                        callingTimer.Execute(() => BeginInvoke(new Action(Application.Exit)), _SHOWBALOONTIMEOUT); // on the UI thread: Mono raises the closing events on the calling thread
                     }
                     else
                     {
@@ -610,7 +610,7 @@ namespace IrisUserAgent
                     if (!doExitAppImmediately)
                     {
                         ActionTimer callingTimer = new ActionTimer();
-                        callingTimer.Execute(() => Application.Exit(), _SHOWBALOONTIMEOUT);
+                        callingTimer.Execute(() => BeginInvoke(new Action(Application.Exit)), _SHOWBALOONTIMEOUT); // on the UI thread: Mono raises the closing events on the calling thread
                     }
                     else
                     {

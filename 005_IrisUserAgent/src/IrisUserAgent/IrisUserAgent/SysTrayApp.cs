@@ -342,6 +342,7 @@ namespace IrisUserAgent
         protected override void OnClosing(CancelEventArgs e)
         {
             base.OnClosing(e);
+            _trayIcon.Dispose(); // Mono crashes or hangs at exit while the tray icon is alive
             Environment.Exit(Environment.ExitCode);
         }
         private void LogOff()
