@@ -108,6 +108,59 @@ namespace IrisUserAgent.Tests
         }
     }
 
+    /// <summary>The virtual desktop as a person uses it: xdotool clicks and keys, the tray icon's menu.</summary>
+    public static class Desktop
+    {
+        private static readonly Dictionary<string, int> _menuItems = new Dictionary<string, int>
+        {
+            ["Show Settings"] = 26, ["Adapt Settings"] = 45, ["Show/Hide Clock"] = 64, ["End Session"] = 83, ["Exit"] = 102,
+        };
+
+        public static string Xdotool(string args)
+        {
+            var xdotool = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true });
+            string output = xdotool.StandardOutput.ReadToEnd();
+            xdotool.WaitForExit();
+            return output.Trim();
+        }
+
+        public static void Click(int x, int y)
+        {
+            Xdotool($"mousemove {x} {y} click 1");
+            Thread.Sleep(500);
+        }
+
+        public static void Menu(string item)
+        {
+            Xdotool("mousemove 1267 13 click 3");
+            Thread.Sleep(1500);
+            Click(1190, _menuItems[item]);
+        }
+
+        public static bool IsShown(string title) => Xdotool($"search --onlyvisible --name \"^{title}$\"") != string.Empty;
+
+        public static void WaitForWindow(string title, bool shown = true, int seconds = 20)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (IsShown(title) != shown)
+            {
+                Assert.True(DateTime.Now < until, $"window '{title}' was {(shown ? "not " : "")}shown");
+                Thread.Sleep(250);
+            }
+        }
+
+        /// <summary>Types an answer into the window with this title and presses Return.</summary>
+        public static void Answer(string title, string text = "")
+        {
+            WaitForWindow(title);
+            Xdotool($"search --onlyvisible --name \"^{title}$\" windowactivate --sync");
+            if (text != string.Empty)
+                Xdotool($"type --delay 20 {text}");
+            Xdotool("key Return");
+            Thread.Sleep(500);
+        }
+    }
+
     /// <summary>A copy of the agent's folder with its own settings, started under the virtual desktop.</summary>
     public class Agent : RunningProgram
     {
@@ -139,6 +192,15 @@ namespace IrisUserAgent.Tests
         }
 
         public static Agent Start(string folder, string args = "") => new Agent(folder, args);
+
+        /// <summary>Writes IrisUserAgent.ini with programs that append their section's name to a file of the agent's folder.</summary>
+        public static void WriteIni(string folder, params string[] sections)
+        {
+            File.WriteAllText(Path.Combine(folder, "IrisUserAgent.ini"), string.Concat(sections.Select(p =>
+                $"[{p}]\npath=/bin/sh\narguments=-c \"echo {p} >> {Path.Combine(folder, "programs.txt")}\"\n")));
+        }
+
+        public string ProgramsRun => File.Exists(Path.Combine(Folder, "programs.txt")) ? File.ReadAllText(Path.Combine(Folder, "programs.txt")) : string.Empty;
 
         public string WaitForLog(string text, int seconds = 60) => Wait(() => Log, text, seconds);
 
