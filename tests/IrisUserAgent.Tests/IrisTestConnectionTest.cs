@@ -27,5 +27,19 @@ namespace IrisUserAgent.Tests
             }
             Assert.Contains("cannot be reached.", Run($"-i {IrisStandIn.ResourceId} -s {IrisStandIn.Secret} -u http://localhost:9", out int code));
         }
+
+        [Fact]
+        public void RefusesContradictoryProxyOptionsAndWrongArguments()
+        {
+            string id = $"-i {IrisStandIn.ResourceId} -s {IrisStandIn.Secret} -u http://localhost:9";
+            Assert.Contains("Wrong settings.\nIf systemdefault and autodetect have not been enabled, please provide either proxyaddress or script (PAC).", Run($"{id} -e true", out int exitCode));
+            Assert.Equal(255, exitCode); // -1 as the process sees it
+            Assert.Contains("Autodetect, proxyaddress or script (PAC) are not allowed to be given, if systemdefault is enabled.", Run($"{id} -d true -p http://localhost:3128", out exitCode));
+            Assert.Contains("Provided bypasslist is ignored, because proxyaddress is not given.", Run($"{id} -a true -b *.example.org", out exitCode));
+            Assert.Contains("Invalid arguments detected!", Run("-s secret", out exitCode));
+            Assert.Equal(255, exitCode); // -1 as the process sees it
+            Run("--help", out exitCode);
+            Assert.Equal(1, exitCode);
+        }
     }
 }
