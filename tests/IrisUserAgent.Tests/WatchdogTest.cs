@@ -10,6 +10,7 @@ using Pipe = IrisUserAgentInterop.IrisWatchdogService;
 
 namespace IrisUserAgent.Tests
 {
+    [Collection("Config")]
     public class WatchdogTest
     {
         /// <summary>The agent's config as its first start leaves it: protected by the provider.</summary>
