@@ -245,5 +245,30 @@ namespace IrisUserAgent.Tests
                 Assert.Equal(2, Regex.Matches(iris.Output, "/ping -> 200").Count);
             }
         }
+    
+        [Fact]
+        public void LdapSignsTheBookedUserInWithoutTheLoginWindowAndKnowsProviderAdmins()
+        {
+            using (var directory = LdapDirectory.Start())
+            using (var iris = IrisStandIn.Start(IrisStandIn.Booking(1, 1, -10, 50)))
+            {
+                string[] ldap = { "agent:IncludeLocalAdmins=true", "agent:LoggingLevel=Debug", "ldap:Enabled=true", $"ldap:Connection={directory.Connection}",
+                    "ldap:SearchFilter=(&amp;(objectClass=inetOrgPerson)(uid={0}))", "ldap:EmailAttribute=mail" };
+                using (var agent = Agent.Start(Agent.Prepare(iris, ldap), "", "USER=jdoe", "USERNAME=jdoe"))
+                {
+                    iris.WaitFor($"PUT /api/bookings/{BookingOne}/insertlog?checkended=1 -> 200");
+                    agent.WaitForLog("LDAP: Email of current user is jane.doe@example.org.");
+                    Assert.DoesNotContain("/auth/", iris.Output);
+                }
+                using (var agent = Agent.Start(Agent.Prepare(iris, ldap), "", "USER=aadmin", "USERNAME=aadmin"))
+                {
+                    // root is a local admin too, which names the role; with agent:IncludeLocalAdmins only the LDAP provider admin exempts
+                    agent.WaitForLog("will therefore not be forced to authenticate or being logged off.");
+                    Thread.Sleep(1000);
+                    Assert.Equal("#20A040", Agent.TrayIconColour());
+                    Assert.DoesNotContain("/auth/", iris.Output);
+                }
+            }
+        }
     }
 }

@@ -18,9 +18,10 @@ namespace IrisUserAgent.Tests
         private readonly Process _process;
         private readonly List<string> _lines = new List<string>();
 
-        public RunningProgram(string exe, string args, string workingDir, params string[] environment)
+        /// <summary>Starts the program (an .exe under Mono).</summary>
+        public RunningProgram(string program, string args, string workingDir, params string[] environment)
         {
-            var startInfo = new ProcessStartInfo("mono", $"\"{exe}\" {args}")
+            var startInfo = new ProcessStartInfo(program.EndsWith(".exe") ? "mono" : program, program.EndsWith(".exe") ? $"\"{program}\" {args}" : args)
             {
                 WorkingDirectory = workingDir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
             };
@@ -66,6 +67,29 @@ namespace IrisUserAgent.Tests
         }
     }
 
+    /// <summary>A private OpenLDAP directory (Debian's slapd) on a free port, with the people of ldap/people.ldif.</summary>
+    public class LdapDirectory : RunningProgram
+    {
+        public string Connection { get; }
+
+        private LdapDirectory(string folder, int port) : base("slapd", $"-f {folder}/slapd.conf -h ldap://localhost:{port}/ -d 0", folder)
+        {
+            Connection = $"LDAP://localhost:{port}/dc=example,dc=org";
+            Thread.Sleep(1000);
+        }
+
+        public static LdapDirectory Start()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "ldap-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ldap");
+            File.WriteAllText(Path.Combine(folder, "slapd.conf"), File.ReadAllText(Path.Combine(data, "slapd.conf")).Replace("DIR", folder));
+            using (var slapadd = new RunningProgram("slapadd", $"-f {folder}/slapd.conf -l {data}/people.ldif", folder))
+                Assert.Equal(0, slapadd.WaitForExit());
+            return new LdapDirectory(folder, IrisStandIn.FreePort());
+        }
+    }
+
     /// <summary>The IRIS stand-in of stubs/, started on a free port with a data file.</summary>
     public class IrisStandIn : RunningProgram
     {
@@ -85,10 +109,7 @@ namespace IrisUserAgent.Tests
         /// <summary>Starts the stand-in with resource, users and the given bookings (JSON objects, times in minutes from now).</summary>
         public static IrisStandIn Start(params string[] bookings)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = FreePort();
             string dataFile = Path.GetTempFileName();
             File.WriteAllText(dataFile, "{ \"resources\": [ { \"id\": \"" + ResourceId + "\", \"secret\": \"" + Secret + "\", \"name\": \"Confocal\" } ],"
                 + " \"users\": [ { \"id\": 1, \"firstName\": \"Jane\", \"lastName\": \"Doe\", \"email\": \"jane.doe@example.org\", \"organizationId\": 1 },"
@@ -96,6 +117,15 @@ namespace IrisUserAgent.Tests
                 + " { \"id\": 3, \"firstName\": \"Ada\", \"lastName\": \"Admin\", \"email\": \"ada.admin@example.org\", \"organizationId\": 1, \"isProviderAdmin\": true } ],"
                 + " \"bookings\": [ " + string.Join(",", bookings) + " ] }");
             return new IrisStandIn(port, dataFile);
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public static string Booking(int id, int userId, int start, int end, string misuse = "null") =>
@@ -167,7 +197,7 @@ namespace IrisUserAgent.Tests
         public string Folder { get; }
         public string Log => File.Exists(Path.Combine(Folder, "logs", "IrisUserAgent.log")) ? File.ReadAllText(Path.Combine(Folder, "logs", "IrisUserAgent.log")) : string.Empty;
 
-        private Agent(string folder, string args) : base(Path.Combine(folder, "IrisUserAgent.exe"), args, folder)
+        private Agent(string folder, string args, string[] environment) : base(Path.Combine(folder, "IrisUserAgent.exe"), args, folder, environment)
         {
             Folder = folder;
         }
@@ -191,7 +221,7 @@ namespace IrisUserAgent.Tests
             return folder;
         }
 
-        public static Agent Start(string folder, string args = "") => new Agent(folder, args);
+        public static Agent Start(string folder, string args = "", params string[] environment) => new Agent(folder, args, environment);
 
         /// <summary>Writes IrisUserAgent.ini with programs that append their section's name to a file of the agent's folder.</summary>
         public static void WriteIni(string folder, params string[] sections)
