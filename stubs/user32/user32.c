@@ -19,13 +19,13 @@ int SetForegroundWindow(void *hWnd) { return hWnd != NULL; }
 void *SetFocus(void *hWnd) { return hWnd; }
 void mouse_event(uint32_t flags, uint32_t dx, uint32_t dy, uint32_t buttons, uintptr_t extra) { }
 
-/* The last input was USER32_IDLE_SECONDS ago (default: now), on the clock of Environment.TickCount. */
+/* The last input was USER32_IDLE_SECONDS ago (default: a second ago, as Mono's Environment.TickCount lags the clock by a few ms). */
 int GetLastInputInfo(LASTINPUTINFO *info)
 {
     struct timespec ts;
     const char *idle = getenv("USER32_IDLE_SECONDS");
     clock_gettime(CLOCK_MONOTONIC, &ts);
-    info->dwTime = (uint32_t)(ts.tv_sec * 1000 + ts.tv_nsec / 1000000) - (idle ? (uint32_t)atoi(idle) * 1000 : 0);
+    info->dwTime = (uint32_t)(ts.tv_sec * 1000 + ts.tv_nsec / 1000000) - (idle ? (uint32_t)atoi(idle) * 1000 : 1000);
     return 1;
 }
 

@@ -92,14 +92,18 @@ namespace IrisUserAgent.Tests
         }
 
         [Fact]
-        public void NoBookingWithoutEnforcedLoginsOnlyWarns()
+        public void NoBookingWithoutEnforcedLoginsWarnsAndAsksForABookingOnlyWhenThePcIsUsed()
         {
             using (var iris = IrisStandIn.Start())
-            using (var agent = Agent.Start(Agent.Prepare(iris, "agent:IncludeLocalAdmins=true")))
             {
-                agent.WaitForLog("Notification 'Warning': No booking associated for this resource.");
-                Thread.Sleep(5000);
-                Assert.DoesNotContain("/auth/", iris.Output);
+                using (var agent = Agent.Start(Agent.Prepare(iris, "agent:IncludeLocalAdmins=true", "agent:RequireBookingIfUsed=true"), "", "USER32_IDLE_SECONDS=300"))
+                {
+                    agent.WaitForLog("Notification 'Warning': No booking associated for this resource.");
+                    Thread.Sleep(8000);
+                    Assert.DoesNotContain("/auth/", iris.Output);
+                }
+                using (var agent = Agent.Start(Agent.Prepare(iris, "agent:IncludeLocalAdmins=true", "agent:RequireBookingIfUsed=true")))
+                    iris.WaitFor("GET /auth/?rtoken=", 30);
             }
         }
 

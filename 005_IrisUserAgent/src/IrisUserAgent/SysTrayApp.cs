@@ -152,6 +152,7 @@ namespace IrisUserAgent
                 //Ignore
             }
 
+            Application.ThreadException += (sender, e) => _defaultLogger.Error(e.Exception); // Mono: the tray icon, set from the timers' threads, may fail to paint once
             Application.Run(new SysTrayApp());
         }
 
