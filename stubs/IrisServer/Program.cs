@@ -212,11 +212,11 @@ namespace IrisServer
                 {
                     case "": return Json(ToDto(booking));
                     case "/endnow":
-                        if (booking.EndTime <= now)
+                        if (query["byAgent"] == null && booking.EndTime <= now)
                             return Text(403, "The booking has already ended.");
                         if (query["byAgent"] == null && booking.StartTime.AddMinutes(3) > now)
                             return Text(403, "The session can only be ended 3 minutes after the start of the booking.");
-                        booking.EndTime = now;
+                        booking.EndTime = booking.EndTime < now ? booking.EndTime : now;
                         return Json(true);
                     case "/sendemailexpired": return Json(true);
                     case "/insertlog":

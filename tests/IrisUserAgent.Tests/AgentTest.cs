@@ -41,13 +41,23 @@ namespace IrisUserAgent.Tests
         private const string BookingOne = "00000001-0000-0000-0000-000000000000";
 
         /// <summary>Starts an agent whose booked user has signed in.</summary>
-        private static Agent SignedIn(IrisStandIn iris, params string[] settings)
+        private static Agent SignedIn(IrisStandIn iris, params string[] settings) => SignedIn(iris, Agent.Prepare(iris, settings));
+
+        private static Agent SignedIn(IrisStandIn iris, string folder)
         {
-            var agent = Agent.Start(Agent.Prepare(iris, settings));
-            iris.WaitFor("GET /auth/?btoken=");
-            iris.SignIn("jane.doe@example.org");
-            iris.WaitFor($"PUT /api/bookings/{BookingOne}/insertlog?checkended=1 -> 200");
-            return agent;
+            var agent = Agent.Start(folder);
+            try
+            {
+                iris.WaitFor("GET /auth/?btoken=");
+                iris.SignIn("jane.doe@example.org");
+                iris.WaitFor($"PUT /api/bookings/{BookingOne}/insertlog?checkended=1 -> 200");
+                return agent;
+            }
+            catch
+            {
+                agent.Dispose();
+                throw;
+            }
         }
 
         [Fact]
@@ -159,6 +169,22 @@ namespace IrisUserAgent.Tests
                     iris.WaitFor($"POST /api/bookings/{BookingOne}/endnow -> 200");
                     RunningProgram.Wait(() => agent.ProgramsRun, "booking_end", 10);
                     agent.WaitForLog("Notification 'Warning': No booking associated for this resource.");
+                }
+            }
+        }
+
+        [Fact]
+        public void TheAgentEndsTheSessionWhenTheBookingRunsOut()
+        {
+            // a booking is taken when it ends more than 5 minutes later; once IRIS reports it ended, the agent ends the session itself
+            using (var iris = IrisStandIn.Start(IrisStandIn.Booking(1, 1, -10, 5.25)))
+            {
+                string folder = Agent.Prepare(iris, "agent:IncludeLocalAdmins=true");
+                Agent.WriteIni(folder, "booking_end");
+                using (var agent = SignedIn(iris, folder))
+                {
+                    iris.WaitFor($"POST /api/bookings/{BookingOne}/endnow?byAgent=True -> 200", 360);
+                    RunningProgram.Wait(() => agent.ProgramsRun, "booking_end", 10);
                 }
             }
         }

@@ -128,8 +128,8 @@ namespace IrisUserAgent.Tests
             return port;
         }
 
-        public static string Booking(int id, int userId, int start, int end, string misuse = "null") =>
-            $"{{ \"id\": {id}, \"guid\": \"{new Guid(id, 0, 0, new byte[8])}\", \"resource\": \"{ResourceId}\", \"userId\": {userId}, \"start\": {start}, \"end\": {end}, \"misuseInfo\": {misuse} }}";
+        public static string Booking(int id, int userId, double start, double end, string misuse = "null") =>
+            $"{{ \"id\": {id}, \"guid\": \"{new Guid(id, 0, 0, new byte[8])}\", \"resource\": \"{ResourceId}\", \"userId\": {userId}, \"start\": {start.ToString(System.Globalization.CultureInfo.InvariantCulture)}, \"end\": {end.ToString(System.Globalization.CultureInfo.InvariantCulture)}, \"misuseInfo\": {misuse} }}";
 
         public string SignIn(string email, int? bookMinutes = null)
         {

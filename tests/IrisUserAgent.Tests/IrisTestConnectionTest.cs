@@ -8,10 +8,15 @@ namespace IrisUserAgent.Tests
         private static string Run(string args, out int exitCode)
         {
             string folder = Path.Combine(RunningProgram.Bin, "IrisTestConnection");
-            using (var program = new RunningProgram(Path.Combine(folder, "IrisTestConnection.exe"), args, folder))
+            for (int attempt = 1; ; attempt++)
             {
-                exitCode = program.WaitForExit();
-                return program.Output;
+                using (var program = new RunningProgram(Path.Combine(folder, "IrisTestConnection.exe"), args, folder))
+                {
+                    exitCode = program.WaitForExit();
+                    // Mono here now and then aborts in its own thread shutdown after the program has ended: run it again then
+                    if (exitCode != 134 || !program.Output.Contains("* Assertion at mono-threads.c") || attempt == 3)
+                        return program.Output;
+                }
             }
         }
 
