@@ -703,6 +703,16 @@ namespace IrisUserAgent
                 }
             }
 
+            string settingsText = GetSettingsText(appSettings);
+            _defaultLogger.Debug(settingsText);
+            _eventLogger.Info(settingsText);
+
+            _defaultLogger.Trace("END SetConfiguration(Entities.AppSettings appSettings)");
+        }
+
+        /// <summary>The settings as SetConfiguration logs them and Show Settings shows them, secrets camouflaged.</summary>
+        internal static string GetSettingsText(Entities.AppSettings appSettings)
+        {
             var sb = new System.Text.StringBuilder();
 
             sb.AppendLine("Settings:");
@@ -737,10 +747,7 @@ namespace IrisUserAgent
             sb.AppendLine(string.Format("LDAP Attribute (email): {0}", appSettings.LdapEmailAttribute));
             sb.AppendLine(string.Format("LDAP Enabled: {0}", appSettings.LdapEnabled ? "TRUE" : "FALSE"));
 
-            _defaultLogger.Debug(sb.ToString());
-            _eventLogger.Info(sb.ToString());
-
-            _defaultLogger.Trace("END SetConfiguration(Entities.AppSettings appSettings)");
+            return sb.ToString();
         }
 
     }

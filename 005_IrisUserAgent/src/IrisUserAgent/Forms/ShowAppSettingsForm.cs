@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 using System.Windows.Forms;
 using NLog;
 
@@ -31,40 +30,7 @@ namespace IrisUserAgent.Forms
             try
             {
                 Entities.AppSettings appSettings = BLL.AppSettings.GetAppSettings(true);
-                var sb = new StringBuilder();
-                sb.AppendLine($"IRIS Base URL: {appSettings.IrisBaseUrlSafe}");
-                sb.AppendLine($"IRIS API URL: {appSettings.IrisApiUrlSafe}");
-                sb.AppendLine($"IRIS GUID: {GetCamouflagedValue(appSettings.IrisClientId, 3, 30, 3)}");
-                sb.AppendLine($"IRIS Secret Key: {GetCamouflagedValue(appSettings.IrisClientSecret, 3, 30, 3)}");
-                sb.AppendLine($"Enforce SSL: {appSettings.AgentEnforceSSL}");
-                sb.AppendLine($"Enable Auth.: {appSettings.AgentEnableAuth}");
-                sb.AppendLine($"Enforce Logins: {appSettings.AgentEnforceLogins}");
-                sb.AppendLine($"Incl. Local Admins: {appSettings.AgentIncludeLocalAdmins}");
-                sb.AppendLine($"Req. Booking if Used: {appSettings.AgentRequireBookingIfUsed}");
-                sb.AppendLine($"Stealth Mode: {appSettings.AgentStealthMode}");
-                sb.AppendLine($"Send Email Expired: {appSettings.AgentSendEmailExpired}");
-                sb.AppendLine($"Keep Calendar Open (after login): {appSettings.AgentKeepCalendarOpen}");
-                sb.AppendLine($"Trigger End Session (after logoff): {appSettings.AgentTriggerEndSession}");
-                sb.AppendLine($"Show Clock: {appSettings.AgentShowClock}");
-                sb.AppendLine($"Allow Postpone: {appSettings.AgentAllowPostpone}");
-                sb.AppendLine($"Max. Minutes Postpone: {appSettings.AgentMaxMinutesPostpone}");
-                sb.AppendLine($"Clock Scaling Factor: {appSettings.AgentClockScalingFactor:N1}");
-                sb.AppendLine($"Clock Dark Mode: {appSettings.AgentDarkMode}");
-                sb.AppendLine($"Unlock Password: {GetCamouflagedValue(appSettings.AgentUnlockPassword, 3, 30, 3)}");
-                sb.AppendLine($"Logging Level: {appSettings.AgentLoggingLevel}");
-                sb.AppendLine($"Web Proxy Enabled: {appSettings.WebProxyEnabled}");
-                sb.AppendLine($"Web Proxy Address: {appSettings.WebProxyAddress}");
-                sb.AppendLine($"Web Proxy SystemDefault: {appSettings.WebProxySystemDefault}");
-                sb.AppendLine($"Web Proxy AutoDetect: {appSettings.WebProxyAutoDetect}");
-                sb.AppendLine($"Web Proxy Script Location (PAC): {appSettings.WebProxyScriptLocation}");
-                sb.AppendLine($"Web Proxy Bypass List: {appSettings.AgentWebProxyBypassList}");
-                sb.AppendLine($"LDAP Path: {appSettings.LdapConnection}");
-                sb.AppendLine($"LDAP Search (person): {appSettings.LdapSearchFilter}");
-                sb.AppendLine($"LDAP Attribute (email): {appSettings.LdapEmailAttribute}");
-                sb.AppendLine($"LDAP Enabled: {appSettings.LdapEnabled}");
-                sb.AppendLine("Process Monitoring:");
-                sb.Append(appSettings.ProcessMonitoring);
-                SettingsTextBox.Text = sb.ToString();
+                SettingsTextBox.Text = SysTrayApp.GetSettingsText(appSettings) + "Process Monitoring:" + Environment.NewLine + appSettings.ProcessMonitoring;
             }
             finally
             {
