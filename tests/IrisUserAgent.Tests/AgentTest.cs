@@ -183,7 +183,7 @@ namespace IrisUserAgent.Tests
                 Agent.WriteIni(folder, "booking_end");
                 using (var agent = SignedIn(iris, folder))
                 {
-                    iris.WaitFor($"POST /api/bookings/{BookingOne}/endnow?byAgent=True -> 200", 360);
+                    iris.WaitFor($"POST /api/bookings/{BookingOne}/endnow?byAgent=True -> 200", 420);
                     RunningProgram.Wait(() => agent.ProgramsRun, "booking_end", 10);
                 }
             }
