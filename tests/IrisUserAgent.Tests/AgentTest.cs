@@ -159,11 +159,9 @@ namespace IrisUserAgent.Tests
             {
                 string folder = Agent.Prepare(iris, "agent:IncludeLocalAdmins=true");
                 Agent.WriteIni(folder, "booking_end");
-                using (var agent = Agent.Start(folder))
+                using (var agent = SignedIn(iris, folder))
                 {
-                    iris.WaitFor("GET /auth/?btoken=");
-                    iris.SignIn("jane.doe@example.org");
-                    agent.WaitForLog("Notification 'Success': Authentication was successful.", 90);
+                    agent.WaitForLog("Notification 'Success': Authentication was successful.");
                     Desktop.Menu("End Session");
                     Desktop.Answer("Confirmation");
                     iris.WaitFor($"POST /api/bookings/{BookingOne}/endnow -> 200");
