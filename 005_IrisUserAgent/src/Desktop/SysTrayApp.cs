@@ -62,7 +62,7 @@ namespace IrisUserAgent
                 }
             }
 
-            _trayIcon.Icon = Resources.IconRed;
+            Utilities.RunOnMainForm(() => _trayIcon.Icon = Resources.IconRed);
 
             _defaultLogger.Debug(string.Format("User is local admin: {0}", _isUserInAdminGroup ? "TRUE" : "FALSE"));
 
@@ -186,7 +186,7 @@ namespace IrisUserAgent
 
                                                             var msg = "You are provider admin!";
                                                             Utilities.ShowNotification(_trayIcon, 21000, "Success", msg, ToolTipIcon.Info);
-                                                            _trayIcon.Icon = Resources.IconGreen;
+                                                            Utilities.RunOnMainForm(() => _trayIcon.Icon = Resources.IconGreen);
 
                                                             //provider admins are not allowed to change booking / operator info so all managed via IRIS and no checking needed
                                                             return;
@@ -285,7 +285,7 @@ namespace IrisUserAgent
                 {
                     var msg = "You are provider admin!";
                     Utilities.ShowNotification(_trayIcon, 21000, "Success", msg, ToolTipIcon.Info);
-                    _trayIcon.Icon = Resources.IconGreen;
+                    Utilities.RunOnMainForm(() => _trayIcon.Icon = Resources.IconGreen);
                 }
             }
             else if (ex is PostponingException)

@@ -42,7 +42,7 @@ namespace IrisUserAgent
                 }
                 else
                 {
-                    _trayIcon.Icon = Resources.Icon;
+                    Utilities.RunOnMainForm(() => _trayIcon.Icon = Resources.Icon);
 
                     int timeLeft = 5 - (int)ts.TotalMinutes;
                     if (timeLeft > 0 && _configAgentEnforceLogins)
@@ -74,7 +74,7 @@ namespace IrisUserAgent
             }
             catch (Exception ex)
             {
-                _trayIcon.Icon = Resources.IconRed;
+                Utilities.RunOnMainForm(() => _trayIcon.Icon = Resources.IconRed);
 
                 if (ex is LogOffException)
                 {
@@ -431,7 +431,7 @@ namespace IrisUserAgent
                         string baloonText = "You are provider admin!";
                         Utilities.ShowNotification(_trayIcon, 21000, "Success", baloonText, ToolTipIcon.Info);
 
-                        _trayIcon.Icon = Resources.IconGreen;
+                        Utilities.RunOnMainForm(() => _trayIcon.Icon = Resources.IconGreen);
                         if (_intervalTimer != null)
                         {
                             _intervalTimer.Stop();

@@ -152,7 +152,7 @@ namespace IrisUserAgent
                 //Ignore
             }
 
-            Application.ThreadException += (sender, e) => _defaultLogger.Error(e.Exception); // Mono: the tray icon, set from the timers' threads, may fail to paint once
+            Application.ThreadException += (sender, e) => _defaultLogger.Error(e.Exception); // Mono: log exceptions of the UI thread instead of showing its exception dialog
             Application.Run(new SysTrayApp());
         }
 
@@ -313,7 +313,7 @@ namespace IrisUserAgent
                             string msg = $"Agent is disabled.";
                             BLL.Utilities.ShowNotification(_trayIcon, 21000, "Authentication not required", msg, ToolTipIcon.Info);
                         }
-                        _trayIcon.Icon = Resources.IconGray;
+                        Utilities.RunOnMainForm(() => _trayIcon.Icon = Resources.IconGray);
                         return; // silently exit
                     }
 
@@ -457,7 +457,7 @@ namespace IrisUserAgent
                                 BLL.Utilities.ShowNotification(_trayIcon, 21000, role, msg, ToolTipIcon.Info);
                             }
 
-                            _trayIcon.Icon = Resources.IconGreen;
+                            Utilities.RunOnMainForm(() => _trayIcon.Icon = Resources.IconGreen);
 
                             if (_configAgentEnforceLogins ||
                                 (_configAgentRequireBookingIfUsed && IrisUserAgent.BLL.WindowsSessionInfo.IsUsed()))

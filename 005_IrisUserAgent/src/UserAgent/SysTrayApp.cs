@@ -298,7 +298,7 @@ namespace IrisUserAgent
                                             }
                                             else
                                             {
-                                                _trayIcon.Text = _NOBOOKINGMSG;
+                                                Utilities.RunOnMainForm(() => _trayIcon.Text = _NOBOOKINGMSG);
                                                 if (_configAgentEnforceLogins)
                                                 {
                                                     if (currentBooking.MisuseInfo != null && currentBooking.MisuseInfo.IsForceLogout)
@@ -341,8 +341,8 @@ namespace IrisUserAgent
                 _currentResourceBookingRecord = currentBooking;
                 if (_currentAuthUser != null && IsMatchingUserOrOperator(currentBooking, _currentAuthUser.Id))
                 {
-                    _trayIcon.Icon = Properties.Resources.IconGreen;
-                    _trayIcon.Text = Utilities.GetTextShortBooking(_currentAuthUser.FirstName, _currentAuthUser.LastName, _currentAuthUser.Email, currentBooking.Start, currentBooking.End);
+                    Utilities.RunOnMainForm(() => _trayIcon.Icon = Properties.Resources.IconGreen);
+                    Utilities.RunOnMainForm(() => _trayIcon.Text = Utilities.GetTextShortBooking(_currentAuthUser.FirstName, _currentAuthUser.LastName, _currentAuthUser.Email, currentBooking.Start, currentBooking.End));
                     if (!_successNotificationShown)
                     {
                         Utilities.ShowNotification(_trayIcon, _SHOWBALOONTIMEOUT, "Success", "Authentication was successful.", ToolTipIcon.Info);
@@ -557,7 +557,7 @@ namespace IrisUserAgent
                                         }
                                         else
                                         {
-                                            _trayIcon.Text = Utilities.GetTextShortBooking(userResult.FirstName, userResult.LastName, userResult.Email, _currentResourceBookingRecord.Start, _currentResourceBookingRecord.End);
+                                            Utilities.RunOnMainForm(() => _trayIcon.Text = Utilities.GetTextShortBooking(userResult.FirstName, userResult.LastName, userResult.Email, _currentResourceBookingRecord.Start, _currentResourceBookingRecord.End));
                                         }
                                     }
                                 }
@@ -610,7 +610,7 @@ namespace IrisUserAgent
 
                     if (_currentAuthUser != null && IsMatchingUserOrOperator(nextBooking, _currentAuthUser.Id))
                     {
-                        _trayIcon.Icon = Properties.Resources.IconGreen;
+                        Utilities.RunOnMainForm(() => _trayIcon.Icon = Properties.Resources.IconGreen);
                         if (!_successNotificationShown)
                         {
                             Utilities.ShowNotification(_trayIcon, _SHOWBALOONTIMEOUT, "Success", "Authentication was successful.", ToolTipIcon.Info);
@@ -715,7 +715,7 @@ namespace IrisUserAgent
                                         this._isProviderAdmin = true;
                                         string providerMsg = "You are provider admin!";
                                         Utilities.ShowNotification(_trayIcon, 21000, "Success", providerMsg, ToolTipIcon.Info);
-                                        _trayIcon.Icon = Properties.Resources.IconGreen;
+                                        Utilities.RunOnMainForm(() => _trayIcon.Icon = Properties.Resources.IconGreen);
                                     }
                                     else
                                     {

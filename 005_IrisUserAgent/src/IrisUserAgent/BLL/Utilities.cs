@@ -160,7 +160,7 @@ namespace IrisUserAgent.BLL
             }
         }
 
-        private static void RunOnMainForm(Action action)
+        internal static void RunOnMainForm(Action action)
         {
             RunOnMainForm(() => { action(); return true; });
         }

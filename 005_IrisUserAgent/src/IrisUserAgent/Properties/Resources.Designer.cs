@@ -15,9 +15,6 @@ namespace IrisUserAgent.Properties {
         
         private static global::System.Globalization.CultureInfo resourceCulture;
         
-        // One instance of each icon: Mono's NotifyIcon rebuilds its bitmap for each new Icon set, which is unsafe off the UI thread.
-        private static System.Drawing.Icon icon, iconGray, iconGreen, iconRed;
-        
         [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
         internal Resources() {
         }
@@ -55,7 +52,7 @@ namespace IrisUserAgent.Properties {
         /// </summary>
         internal static System.Drawing.Icon Icon {
             get {
-                object obj = icon ??= (System.Drawing.Icon)ResourceManager.GetObject("Icon", resourceCulture);
+                object obj = ResourceManager.GetObject("Icon", resourceCulture);
                 return ((System.Drawing.Icon)(obj));
             }
         }
@@ -65,7 +62,7 @@ namespace IrisUserAgent.Properties {
         /// </summary>
         internal static System.Drawing.Icon IconGray {
             get {
-                object obj = iconGray ??= (System.Drawing.Icon)ResourceManager.GetObject("IconGray", resourceCulture);
+                object obj = ResourceManager.GetObject("IconGray", resourceCulture);
                 return ((System.Drawing.Icon)(obj));
             }
         }
@@ -75,7 +72,7 @@ namespace IrisUserAgent.Properties {
         /// </summary>
         internal static System.Drawing.Icon IconGreen {
             get {
-                object obj = iconGreen ??= (System.Drawing.Icon)ResourceManager.GetObject("IconGreen", resourceCulture);
+                object obj = ResourceManager.GetObject("IconGreen", resourceCulture);
                 return ((System.Drawing.Icon)(obj));
             }
         }
@@ -85,7 +82,7 @@ namespace IrisUserAgent.Properties {
         /// </summary>
         internal static System.Drawing.Icon IconRed {
             get {
-                object obj = iconRed ??= (System.Drawing.Icon)ResourceManager.GetObject("IconRed", resourceCulture);
+                object obj = ResourceManager.GetObject("IconRed", resourceCulture);
                 return ((System.Drawing.Icon)(obj));
             }
         }

@@ -230,7 +230,7 @@ namespace IrisUserAgent
                                         // warning with countdown
                                         if (interval.TotalMinutes > 1)
                                         {
-                                            _trayIcon.Icon = Resources.Icon;
+                                            Utilities.RunOnMainForm(() => _trayIcon.Icon = Resources.Icon);
 
                                             // calculate minutes to wait
                                             int minutesToAuth = 5 - (int)interval.TotalMinutes;
@@ -310,16 +310,16 @@ namespace IrisUserAgent
                         if (_isUserInAdminGroup == true && _configAgentIncludeLocalAdmins == false || _isProviderAdminFromLDAP == true)
                         {
                             // workaround as this is used in this case, since only icons are available too, but not colored circle
-                            _trayIcon.Icon = Resources.IconGreen;
+                            Utilities.RunOnMainForm(() => _trayIcon.Icon = Resources.IconGreen);
                         }
                         else if (_currentResourceBookingRecord == null || _currentResourceBookingRecord.End <= DateTime.Now)
                         {
-                            _trayIcon.Icon = Resources.Icon;
+                            Utilities.RunOnMainForm(() => _trayIcon.Icon = Resources.Icon);
 
                             if (_currentResourceBookingRecord != null && _currentResourceBookingRecord.End <= DateTime.Now)
                             {
                                 // display end of booking
-                                _trayIcon.Text = "Booking has ended.";
+                                Utilities.RunOnMainForm(() => _trayIcon.Text = "Booking has ended.");
                             }
                         }
                         else
@@ -332,10 +332,10 @@ namespace IrisUserAgent
                                     // right icon display
                                     if (IsMatchingUserOrOperator(_currentResourceBookingRecord, _currentAuthUser.Id) == true)
                                     {
-                                        _trayIcon.Icon = Resources.IconGreen;
+                                        Utilities.RunOnMainForm(() => _trayIcon.Icon = Resources.IconGreen);
 
                                         // display short currently approved booking
-                                        _trayIcon.Text = Utilities.GetTextShortBooking(_currentAuthUser.FirstName, _currentAuthUser.LastName, _currentAuthUser.Email, _currentResourceBookingRecord.Start, _currentResourceBookingRecord.End);
+                                        Utilities.RunOnMainForm(() => _trayIcon.Text = Utilities.GetTextShortBooking(_currentAuthUser.FirstName, _currentAuthUser.LastName, _currentAuthUser.Email, _currentResourceBookingRecord.Start, _currentResourceBookingRecord.End));
                                     }
                                 }
                             }
@@ -399,7 +399,7 @@ namespace IrisUserAgent
             }
             catch (Exception ex)
             {
-                _trayIcon.Icon = Resources.IconRed;
+                Utilities.RunOnMainForm(() => _trayIcon.Icon = Resources.IconRed);
 
                 // store for later use
                 _lastExceptionInterval = ex;
@@ -592,7 +592,7 @@ namespace IrisUserAgent
                                                 MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly) == DialogResult.No)
                                                 {
                                                     // reset icon
-                                                    this._trayIcon.Icon = Resources.Icon;
+                                                    Utilities.RunOnMainForm(() => this._trayIcon.Icon = Resources.Icon);
 
                                                     if (this._intervalTimer == null)
                                                     {
@@ -608,7 +608,7 @@ namespace IrisUserAgent
                                                 if (aex.Booking.End <= DateTime.Now.AddMinutes(1))
                                                 {
                                                     // reset icon
-                                                    this._trayIcon.Icon = Resources.Icon;
+                                                    Utilities.RunOnMainForm(() => this._trayIcon.Icon = Resources.Icon);
 
                                                     if (this._intervalTimer == null)
                                                     {
@@ -631,7 +631,7 @@ namespace IrisUserAgent
                                         if (aex.Booking.End <= DateTime.Now.AddMinutes(1))
                                         {
                                             // reset icon
-                                            this._trayIcon.Icon = Resources.Icon;
+                                            Utilities.RunOnMainForm(() => this._trayIcon.Icon = Resources.Icon);
 
                                             if (this._intervalTimer == null)
                                             {
