@@ -313,7 +313,7 @@ namespace IrisUserAgent
                             string msg = $"Agent is disabled.";
                             BLL.Utilities.ShowNotification(_trayIcon, 21000, "Authentication not required", msg, ToolTipIcon.Info);
                         }
-                        Utilities.RunOnMainForm(() => _trayIcon.Icon = Resources.IconGray);
+                        Utilities.SetTrayIconGray();
                         return; // silently exit
                     }
 
