@@ -227,6 +227,8 @@ namespace IrisUserAgent.Tests
                     Desktop.Answer("Unlock Password", "wrong");
                     agent.WaitForLog("Notification 'Local Admin'");
                     Assert.False(Desktop.IsShown("IRIS User Agent - Adapt Settings"));
+                    using (var windows = new RunningProgram("xprop", "-root _NET_CLIENT_LIST", folder)) // the tray's panel only: the main form stays hidden
+                        Assert.Single(Regex.Matches(windows.WaitFor("window id"), "0x[0-9a-f]+"));
                     Desktop.Menu("Adapt Settings");
                     Desktop.Answer("Unlock Password", "open-sesame");
                     Desktop.WaitForWindow("IRIS User Agent - Adapt Settings");

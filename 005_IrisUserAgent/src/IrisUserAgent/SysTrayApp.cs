@@ -204,7 +204,7 @@ namespace IrisUserAgent
         {
             Visible = false;
             base.OnLoad(e);
-            BeginInvoke(new Action(() => Visible = false)); // Mono shows the form once OnLoad has returned
+            Shown += (sender, args) => BeginInvoke(new Action(() => Visible = false)); // Mono shows the form once OnLoad has returned (after a modal prompt in OnLoad too), then raises Shown
 
             try
             {
