@@ -227,8 +227,6 @@ namespace IrisUserAgent.Tests
                     Desktop.Answer("Unlock Password", "wrong");
                     agent.WaitForLog("Notification 'Local Admin'");
                     Assert.False(Desktop.IsShown("IRIS User Agent - Adapt Settings"));
-                    using (var windows = new RunningProgram("xprop", "-root _NET_CLIENT_LIST", folder)) // the tray's panel only: the main form stays hidden
-                        Assert.Single(Regex.Matches(windows.WaitFor("window id"), "0x[0-9a-f]+"));
                     Desktop.Menu("Adapt Settings");
                     Desktop.Answer("Unlock Password", "open-sesame");
                     Desktop.WaitForWindow("IRIS User Agent - Adapt Settings");
@@ -236,6 +234,8 @@ namespace IrisUserAgent.Tests
                     Desktop.Click(310, 733);
                     Desktop.WaitForWindow("IRIS User Agent - Adapt Settings", false);
                     RunningProgram.Wait(() => File.ReadAllText(Path.Combine(folder, "logs", "IrisUserAgent.events.log")), "Show Clock: TRUE", 10);
+                    using (var windows = new RunningProgram("xprop", "-root _NET_CLIENT_LIST", folder)) // the tray's panel only: the main form is hidden, the prompts and the settings are closed
+                        Assert.Single(Regex.Matches(windows.WaitFor("window id"), "0x[0-9a-f]+"));
                     string config = File.ReadAllText(Path.Combine(folder, "IrisUserAgent.exe.config"));
                     string section = SimpleCryptography.Decrypt(Regex.Match(config, "<EncryptedData>(.*)</EncryptedData>", RegexOptions.Singleline).Groups[1].Value, "CHANGE_ME_KEY");
                     Assert.Contains("<add key=\"agent:ShowClock\" value=\"true\" />", section);

@@ -204,7 +204,7 @@ namespace IrisUserAgent
         {
             Visible = false;
             base.OnLoad(e);
-            Shown += (sender, args) => BeginInvoke(new Action(() => Visible = false)); // Mono shows the form once OnLoad has returned (after a modal prompt in OnLoad too), then raises Shown
+            Paint += (sender, args) => BeginInvoke(new Action(() => Visible = false)); // Mono maps the form once OnLoad has returned (after a modal prompt in OnLoad too); hidden once painted, i.e. once the window manager has shown it
 
             try
             {
