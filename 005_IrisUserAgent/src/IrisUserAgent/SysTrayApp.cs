@@ -152,6 +152,7 @@ namespace IrisUserAgent
                 //Ignore
             }
 
+            Environment.SetEnvironmentVariable("MONO_WINFORMS_XIM_STYLE", "disabled"); // Mono: no X input method; the login window's UI thread sets it up while the main thread filters its X events, which crashes the process
             Application.ThreadException += (sender, e) => _defaultLogger.Error(e.Exception); // Mono: log exceptions of the UI thread instead of showing its exception dialog
             Application.Run(new SysTrayApp());
         }
