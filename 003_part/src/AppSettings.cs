@@ -80,11 +80,11 @@ namespace IrisWatchdogService.BLL
             else
             {
                 appSettings = new Entities.AppSettings();
-                appSettings.IrisBaseUrl               = intcon.AppSettings.Settings["iris:BaseUrl"].Value;
-                appSettings.IrisApiUrl                = intcon.AppSettings.Settings["iris:ApiUrl"].Value;
-                appSettings.IrisApiUrlExcludedDomains = intcon.AppSettings.Settings["iris:ApiUrlExcludedDomains"].Value;
-                appSettings.IrisClientId              = intcon.AppSettings.Settings["iris:ClientId"].Value;
-                appSettings.IrisClientSecret          = intcon.AppSettings.Settings["iris:ClientSecret"].Value;
+                appSettings.IrisBaseUrl               = intcon.AppSettings.Settings["iris:BaseUrl"]?.Value ?? string.Empty;
+                appSettings.IrisApiUrl                = intcon.AppSettings.Settings["iris:ApiUrl"]?.Value ?? string.Empty;
+                appSettings.IrisApiUrlExcludedDomains = intcon.AppSettings.Settings["iris:ApiUrlExcludedDomains"]?.Value ?? string.Empty;
+                appSettings.IrisClientId              = intcon.AppSettings.Settings["iris:ClientId"]?.Value ?? string.Empty;
+                appSettings.IrisClientSecret          = intcon.AppSettings.Settings["iris:ClientSecret"]?.Value ?? string.Empty;
                 
                 if(intcon.AppSettings.Settings.AllKeys.Where(p => p == "agent:EnforceSSL").Count() == 0)
                 {

@@ -30,7 +30,7 @@ namespace IrisProtectedConfigurationProvider
             // ************ End Security ************ //
 
             _key = Encoding.UTF8.GetBytes(_stringKey.Substring(0, 8));
-            DESCryptoServiceProvider des = new DESCryptoServiceProvider();
+            using DESCryptoServiceProvider des = new DESCryptoServiceProvider();
             byte[] inputByteArray = Encoding.UTF8.GetBytes(text);
             using (MemoryStream ms = new MemoryStream())
             {
@@ -58,7 +58,7 @@ namespace IrisProtectedConfigurationProvider
             // ************ End Security ************ //
 
             _key = Encoding.UTF8.GetBytes(_stringKey.Substring(0, 8));
-            DESCryptoServiceProvider des = new DESCryptoServiceProvider();
+            using DESCryptoServiceProvider des = new DESCryptoServiceProvider();
             text = text.Replace(" ", "+");
             byte[] inputByteArray = Convert.FromBase64String(text);
             using (MemoryStream ms = new MemoryStream())
@@ -78,7 +78,7 @@ namespace IrisProtectedConfigurationProvider
         static private void CheckRestriction(Assembly calling)
         {
             if (!calling.FullName.Equals("IrisProtectedConfigurationProvider, Version=1.0.0.0, Culture=neutral, PublicKeyToken=19732a46eb70a635") &&
-                !calling.FullName.StartsWith("IrisUserAgent,"))
+                !(calling.FullName.StartsWith("IrisUserAgent,") && calling.FullName.EndsWith(", PublicKeyToken=19732a46eb70a635")))
                 throw new InvalidOperationException("Operation is not valid due to the current state of the object.", new ApplicationException("Calling assembly is '" + calling.FullName + "'."));
         }
         #endregion
@@ -121,7 +121,7 @@ namespace IrisProtectedConfigurationProvider
 
         static private void CheckRestriction(Assembly calling)
         {
-            if (!calling.FullName.StartsWith("System.Configuration,") &&
+            if (!(calling.FullName.StartsWith("System.Configuration,") && calling.FullName.EndsWith(", PublicKeyToken=b03f5f7f11d50a3a")) &&
                 !calling.FullName.Equals("IrisProtectedConfigurationProvider, Version=1.0.0.0, Culture=neutral, PublicKeyToken=19732a46eb70a635"))
                 throw new InvalidOperationException("Operation is not valid due to the current state of the object.", new ApplicationException("Calling assembly is '" + calling.FullName + "'."));
         }

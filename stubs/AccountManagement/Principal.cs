@@ -19,7 +19,7 @@ namespace System.DirectoryServices.AccountManagement
         Name = 1,
     }
 
-    public class PrincipalContext
+    public class PrincipalContext : IDisposable
     {
         public PrincipalContext(ContextType contextType)
         {
@@ -32,6 +32,8 @@ namespace System.DirectoryServices.AccountManagement
 
         public ContextType ContextType { get; private set; }
 
+        public void Dispose() { }
+
         internal bool HasAccount(string name)
         {
             return File.ReadAllLines("/etc/passwd").Any(p => p.Split(':')[0].Equals(name, StringComparison.OrdinalIgnoreCase));
@@ -43,7 +45,7 @@ namespace System.DirectoryServices.AccountManagement
         public PrincipalServerDownException(string message) : base(message) { }
     }
 
-    public class Principal
+    public class Principal : IDisposable
     {
         public string SamAccountName { get; private set; }
 
@@ -57,6 +59,8 @@ namespace System.DirectoryServices.AccountManagement
             string name = identityValue.Contains("\\") ? identityValue.Substring(identityValue.IndexOf('\\') + 1) : identityValue;
             return context.HasAccount(name) ? new UserPrincipal(name) : null;
         }
+
+        public void Dispose() { }
     }
 
     public class UserPrincipal : Principal

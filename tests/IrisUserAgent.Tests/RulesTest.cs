@@ -83,6 +83,18 @@ namespace IrisUserAgent.Tests
         }
 
         [Fact]
+        public void BookingProgramsGetTheBookingJsonAsOneArgument()
+        {
+            string file = System.IO.Path.GetTempFileName();
+            var booking = Booking(1, 1, 0, 60);
+            booking.User = new UserDTO { LastName = "Doe \"Lab\" C:\\" };
+            Assert.True(BLL.Utilities.TryLaunch("/bin/sh", $"-c 'printf %s \"$1\" > {file}' sh \"{{{{booking.json}}}}\"", null, true, out string error, booking));
+            for (int i = 0; i < 50 && new System.IO.FileInfo(file).Length == 0; i++)
+                System.Threading.Thread.Sleep(100);
+            Assert.Equal(booking.User.LastName, Newtonsoft.Json.JsonConvert.DeserializeObject<ResourceBookingRecordDTO>(System.IO.File.ReadAllText(file)).User.LastName);
+        }
+
+        [Fact]
         public void LoginWindowOffersPostponeChoicesUpToTheMaximumAndUnlimitedBehindThePassword()
         {
             List<string> Choices(bool allowPostpone, int maxMinutes, string unlockPassword)

@@ -68,5 +68,22 @@ namespace IrisUserAgent.Tests
                 Assert.Single(iris.Output.Split('\n'), p => p.Contains("endnow"));
             }
         }
+
+        [Fact]
+        public void ReadsAnUnprotectedAgentConfigWithoutTheOptionalIrisKeys()
+        {
+            var booking = new Guid(1, 0, 0, new byte[8]);
+            using (var iris = IrisStandIn.Start(IrisStandIn.Booking(1, 1, -10, 50)))
+            {
+                string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".config");
+                File.WriteAllText(path, $"<configuration><appSettings><add key=\"iris:BaseUrl\" value=\"{iris.Url}\" /><add key=\"iris:ClientId\" value=\"{IrisStandIn.ResourceId}\" />"
+                    + $"<add key=\"iris:ClientSecret\" value=\"{IrisStandIn.Secret}\" /><add key=\"agent:EnforceSSL\" value=\"false\" /><add key=\"agent:TriggerEndSession\" value=\"true\" /></appSettings>"
+                    + "<system.net><defaultProxy enabled=\"false\" /></system.net></configuration>");
+                var service = new IrisWatchdogService.WatchdogService();
+                StartAndReceive(service, path, new SessionBookingLog { SessionId = 7, User = "jane", Domain = "lab", BookingGuid = booking });
+                LogOff(service, 7);
+                iris.WaitFor($"POST /api/bookings/{booking}/endnow?byAgent=true -> 200", 10);
+            }
+        }
     }
 }

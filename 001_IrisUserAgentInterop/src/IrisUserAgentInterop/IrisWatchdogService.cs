@@ -55,6 +55,10 @@ namespace IrisUserAgentInterop
             {
                 if (_serverTask == null || _serverTask.IsCompleted)
                 {
+                    if (_cts.IsCancellationRequested)
+                    {
+                        _cts = new CancellationTokenSource(); // a stopped server starts again
+                    }
                     _serverTask = Task.Run(async () =>
                     {
                         // Enable access from non-admin users
@@ -162,7 +166,7 @@ namespace IrisUserAgentInterop
             {
                 using (var pipe = new NamedPipeClientStream(".", _PIPE_NAME, PipeDirection.Out, PipeOptions.Asynchronous))
                 {
-                    var connectTask = pipe.ConnectAsync();
+                    var connectTask = pipe.ConnectAsync(10000);
                     var timeoutTask = Task.Delay(10000);
 
                     if (await Task.WhenAny(connectTask, timeoutTask) == timeoutTask || !pipe.IsConnected)

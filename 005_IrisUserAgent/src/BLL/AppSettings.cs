@@ -434,7 +434,7 @@ namespace IrisUserAgent.BLL
                 var loggingLevelObject = NLog.LogLevel.FromString(loggingLevel);
                 if (logRule.Levels.Count > 0 && logRule.Levels[0] != loggingLevelObject)
                 {
-                    logRule.EnableLoggingForLevels(NLog.LogLevel.FromString(loggingLevel), NLog.LogLevel.Fatal);
+                    logRule.SetLoggingLevels(NLog.LogLevel.FromString(loggingLevel), NLog.LogLevel.Fatal);
                     NLog.LogManager.ReconfigExistingLoggers();
                 } else
                 {

@@ -476,7 +476,7 @@ namespace IrisUserAgent
                     {
                         de.AuthenticationType = AuthenticationTypes.None;
 
-                        DirectorySearcher dSearch = new DirectorySearcher(de);
+                        using DirectorySearcher dSearch = new DirectorySearcher(de);
 
                         // (&(|(objectClass=user)(objectClass=foreignSecurityPrincipal))(sAMAccountName={0}))
                         string ldapSearchFilter = _configLdapSearchFilter;
@@ -488,7 +488,7 @@ namespace IrisUserAgent
                             .Replace("\0", "\\00");
                         dSearch.Filter = string.Format(ldapSearchFilter, escapedUsername);
 
-                        SearchResultCollection sResultSet = dSearch.FindAll();
+                        using SearchResultCollection sResultSet = dSearch.FindAll();
                         if (sResultSet.Count > 0)
                         {
                             SearchResult sResult = sResultSet[0];
@@ -512,8 +512,8 @@ namespace IrisUserAgent
 
         private bool IsLocalAccount(string accountName)
         {
-            PrincipalContext context = new PrincipalContext(ContextType.Machine);
-            Principal user = Principal.FindByIdentity(context, accountName);
+            using PrincipalContext context = new PrincipalContext(ContextType.Machine);
+            using Principal user = Principal.FindByIdentity(context, accountName);
             return (user != null);
         }
 
@@ -670,7 +670,7 @@ namespace IrisUserAgent
 
                             if (nextBookings.Any())
                             {
-                                var bookingEarliestEnd = bookings.OrderBy(p => p.Start).First();
+                                var bookingEarliestEnd = bookings.OrderBy(p => p.End).First();
                                 foreach (ResourceBookingRecordDTO nb in nextBookings)
                                 {
                                     if (nb.Start < bookingEarliestEnd.End)

@@ -197,7 +197,7 @@ namespace IrisUserAgent
                                 {
                                     await GetUserAsync(booking);
                                 }
-                                else if (booking.User.SecurityKey != Guid.Empty)
+                                if (booking.User != null && booking.User.SecurityKey != Guid.Empty)
                                 {
                                     // To leave empty, because is confidential
                                     booking.User.SecurityKey = Guid.Empty;                                            
@@ -246,7 +246,7 @@ namespace IrisUserAgent
                         {
                             await GetUserAsync(booking);
                         }
-                        else if (booking.User.SecurityKey != Guid.Empty)
+                        if (booking.User != null && booking.User.SecurityKey != Guid.Empty)
                         {
                             // To leave empty, because is confidential
                             booking.User.SecurityKey = Guid.Empty;

@@ -511,7 +511,7 @@ namespace IrisUserAgent.Iris
                         try {
                             currentBooking = await GetCurrentBookingAsync();
                         }
-                        catch {}
+                        catch { currentBooking = _loginTimerBooking; }  // a failed check keeps the booking until the next one
                         if(currentBooking != null)
                         {
                             if(currentBooking.BookingGuid != _loginTimerBooking.BookingGuid)
@@ -546,11 +546,11 @@ namespace IrisUserAgent.Iris
 
                         TimeSpan timeSpan = now - _loginTimerAuthStart;
 
-                        _defaultLogger.Trace($"Timespan since authentication start for btoken is {timeSpan.Minutes}m{timeSpan.Seconds}s");
+                        _defaultLogger.Trace($"Timespan since authentication start for btoken is {(int)timeSpan.TotalMinutes}m{timeSpan.Seconds}s");
 
                         if(_loginTimerEnforceLogins == true)
                         {
-                            if(timeSpan.Minutes >= _authenticationTimeoutMinutes)  // enforcedLogins == TRUE => Timeout...
+                            if((int)timeSpan.TotalMinutes >= _authenticationTimeoutMinutes)  // enforcedLogins == TRUE => Timeout...
                             {
                                 if(_loginTimerEnforceLogins && (!ProcessInfo.IsUserInAdminGroup() || _loginTimerIncludeLocalAdmins))
                                 {
@@ -563,9 +563,9 @@ namespace IrisUserAgent.Iris
 
                                 throw new ApplicationWarningException(string.Format("Time limit of {0} minutes reached when retrieving authentication data from IRIS.", _authenticationTimeoutMinutes));
                             }
-                            else if(timeSpan.Minutes > _loginTimerMinutesBackup)
+                            else if((int)timeSpan.TotalMinutes > _loginTimerMinutesBackup)
                             {
-                                int diff = _authenticationTimeoutMinutes - timeSpan.Minutes;
+                                int diff = _authenticationTimeoutMinutes - (int)timeSpan.TotalMinutes;
 
                                 string notification = string.Format("Please authenticate yourself within next {0} minute(s)!", diff.ToString());
                                 lock(_lockLoginTimerNotification)
@@ -573,12 +573,12 @@ namespace IrisUserAgent.Iris
                                     _loginTimerNotification = notification;
                                 }
 
-                                _loginTimerMinutesBackup = timeSpan.Minutes;
+                                _loginTimerMinutesBackup = (int)timeSpan.TotalMinutes;
                             }
                         }
                         else
                         {
-                            if(timeSpan.Minutes > _loginTimerMinutesBackup)
+                            if((int)timeSpan.TotalMinutes > _loginTimerMinutesBackup)
                             {
                                 string notification = "Please authenticate yourself for current booking!";
                                 lock(_lockLoginTimerNotification)
@@ -586,7 +586,7 @@ namespace IrisUserAgent.Iris
                                     _loginTimerNotification = notification;
                                 }
 
-                                _loginTimerMinutesBackup = timeSpan.Minutes;
+                                _loginTimerMinutesBackup = (int)timeSpan.TotalMinutes;
                             }
                         }
                     }
@@ -631,11 +631,11 @@ namespace IrisUserAgent.Iris
 
                     TimeSpan timeSpan = DateTime.Now - _loginTimerAuthStart;
 
-                    _defaultLogger.Trace($"Timespan since authentication start for rtoken is {timeSpan.Minutes}m{timeSpan.Seconds}s");
+                    _defaultLogger.Trace($"Timespan since authentication start for rtoken is {(int)timeSpan.TotalMinutes}m{timeSpan.Seconds}s");
 
                     if(_loginTimerEnforceLogins == true)
                     {
-                        if(timeSpan.Minutes >= _authenticationTimeoutMinutes)  // enforcedLogins == TRUE => Timeout...
+                        if((int)timeSpan.TotalMinutes >= _authenticationTimeoutMinutes)  // enforcedLogins == TRUE => Timeout...
                         {
                             var latestBooking = Utilities.LatestValidBooking;
 
@@ -652,9 +652,9 @@ namespace IrisUserAgent.Iris
                             
                             throw new ApplicationWarningException(string.Format("Time limit of {0} minutes reached when retrieving authentication data from IRIS.", _authenticationTimeoutMinutes));
                         }
-                        else if(timeSpan.Minutes > _loginTimerMinutesBackup)
+                        else if((int)timeSpan.TotalMinutes > _loginTimerMinutesBackup)
                         {
-                            int diff = _authenticationTimeoutMinutes - timeSpan.Minutes;
+                            int diff = _authenticationTimeoutMinutes - (int)timeSpan.TotalMinutes;
 
                             string notification = string.Format("Please authenticate yourself within next {0} minute(s)!", diff.ToString());
                             lock(_lockLoginTimerNotification)
@@ -662,7 +662,7 @@ namespace IrisUserAgent.Iris
                                 _loginTimerNotification = notification;
                             }
 
-                            _loginTimerMinutesBackup = timeSpan.Minutes;
+                            _loginTimerMinutesBackup = (int)timeSpan.TotalMinutes;
                         }
                     }
                 }

@@ -112,6 +112,11 @@ namespace IrisUserAgent
                                     logOffMessageShown = true;
                                 }
                             }
+                            else
+                            {
+                                this._currentResourceBookingRecord = nextBooking;
+                                nextValidBookingExists = true;
+                            }
                         }
                         else
                         {

@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Security.Claims;
 using System.Security.Principal;
 
 namespace IrisUserAgent.BLL
@@ -9,7 +11,10 @@ namespace IrisUserAgent.BLL
         /// </summary>
         public static bool IsUserInAdminGroup()
         {
-            return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+            // without elevation (user account control) the group is in the process token for deny only
+            WindowsIdentity identity = WindowsIdentity.GetCurrent();
+            return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator)
+                || identity.Claims.Any(p => p.Type == ClaimTypes.DenyOnlySid && p.Value == "S-1-5-32-544");
         }
 
         /// <summary>

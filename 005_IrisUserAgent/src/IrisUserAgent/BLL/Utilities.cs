@@ -321,7 +321,8 @@ namespace IrisUserAgent.BLL
             {
                 if (booking != null && !string.IsNullOrEmpty(args))
                 {
-                    args = args.Replace("{{booking.json}}", JsonConvert.SerializeObject(booking).Replace("\"", "\\\""));
+                    // a quote in the argument and the backslashes before it are escaped with backslashes
+                    args = args.Replace("{{booking.json}}", System.Text.RegularExpressions.Regex.Replace(JsonConvert.SerializeObject(booking), "(\\\\*)\"", "$1$1\\\""));
                 }
                 var startInfo = new ProcessStartInfo(path, args ?? string.Empty)
                 {

@@ -46,11 +46,11 @@ namespace IrisUserAgent.BLL
             try
             {
                 // Get a reference to the current logged in user (the context)
-                PrincipalContext pc = new PrincipalContext(ContextType.Domain);
+                using PrincipalContext pc = new PrincipalContext(ContextType.Domain);
                 // Get the underlying .NET model "WindowsPricipal" of WindowsIdentity
                 WindowsPrincipal windowsPrincipal = Thread.CurrentPrincipal as WindowsPrincipal;
                 // Get the user object that the middleware authorized
-                UserPrincipal user = UserPrincipal.FindByIdentity(pc, IdentityType.Name, windowsPrincipal.Identity.Name);
+                using UserPrincipal user = UserPrincipal.FindByIdentity(pc, IdentityType.Name, windowsPrincipal.Identity.Name);
                 res = user.LastLogon;
             }
             catch { }

@@ -287,6 +287,8 @@ namespace IrisUserAgent.Forms
                 {
                     if (components != null)
                         components.Dispose();
+                    if (_checkIrisAuthenticationActionsTimer != null)
+                        _checkIrisAuthenticationActionsTimer.Dispose();
                 }
                 catch
                 {

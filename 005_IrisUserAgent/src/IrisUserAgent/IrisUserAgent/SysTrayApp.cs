@@ -60,8 +60,20 @@ namespace IrisUserAgent
                             try { _intervalTimer.Stop(); } catch { }
                         }
 
-                        UserDTO _user = await GetUserAsync(_currentResourceBookingRecord);
-                        if (_currentAuthUser != null && _currentAuthUser.Id == _user.Id)
+                        UserDTO _user;
+                        try
+                        {
+                            _user = await GetUserAsync(_currentResourceBookingRecord);
+                        }
+                        catch
+                        {
+                            if (intervalTimerEnabled)
+                            {
+                                _intervalTimer.Start();
+                            }
+                            throw;
+                        }
+                        if (_currentAuthUser != null && _user != null && _currentAuthUser.Id == _user.Id)
                         {
 
                             DialogResult dialogResult = DialogResult.Yes;

@@ -721,6 +721,16 @@ namespace IrisUserAgent
                                         _semaphoreIrisLoginAsync.Release();
                                     }
                                 }
+                                else
+                                {
+                                    // login already in progress: restart polling stopped above
+                                    this._intervalTimer?.Start();
+                                }
+                            }
+                            else
+                            {
+                                // booked user not found: restart polling stopped above
+                                this._intervalTimer?.Start();
                             }
                         }
                         else

@@ -275,6 +275,9 @@ namespace IrisUserAgent.Iris {
                     } else {
                         form = new Form();
                     }
+                    if (form == null) {
+                        continue;
+                    }
 
                     form.StartPosition = FormStartPosition.Manual;
                     form.Left = s.Bounds.Left;
