@@ -102,6 +102,17 @@ namespace IrisUserAgent.Tests
         }
 
         [Fact]
+        public void NextBookingWithMisuseInfoButNoEarlyArrivalLimitIsSignedInForAtTheStart()
+        {
+            using (var iris = IrisStandIn.Start(IrisStandIn.Booking(1, 1, 10, 70, "{ \"lateArrivalMinutes\": 5 }")))
+            using (var agent = Agent.Start(Agent.Prepare(iris, "agent:IncludeLocalAdmins=true", "agent:EnforceLogins=true")))
+            {
+                iris.WaitFor("GET /auth/?btoken=");
+                Assert.DoesNotContain("/auth/?rtoken=", iris.Output);
+            }
+        }
+
+        [Fact]
         public void NoBookingWithoutEnforcedLoginsWarnsAndAsksForABookingOnlyWhenThePcIsUsed()
         {
             using (var iris = IrisStandIn.Start())
