@@ -135,7 +135,7 @@ namespace IrisUserAgent.Tests
             using (var agent = Agent.Start(Agent.Prepare(iris, "agent:IncludeLocalAdmins=true", "agent:EnforceLogins=true")))
             {
                 iris.WaitFor("GET /auth/?rtoken=");
-                Thread.Sleep(15000); // the notification's balloon covers the buttons
+                Desktop.WaitForWindow("Please authenticate yourself in IRIS.*", false, 30); // the notification's balloon covers the buttons
                 Desktop.Click(1183, 773);
                 agent.WaitForLog("Notification 'Logoff': You are about to be logged off!", 60);
                 agent.WaitFor("ExitWindowsEx(flags=4, reason=0): the Windows session would log off now.", 60);
@@ -152,7 +152,7 @@ namespace IrisUserAgent.Tests
                 using (var agent = Agent.Start(folder))
                 {
                     iris.WaitFor("GET /auth/?rtoken=");
-                    Thread.Sleep(15000); // the notification's balloon covers the buttons
+                    Desktop.WaitForWindow("Please authenticate yourself in IRIS.*", false, 30); // the notification's balloon covers the buttons
                     Desktop.Click(1040, 773);
                     agent.WaitForLog("Notification 'Postponing': Postponing authentication for 5 minutes.", 60);
                     iris.WaitFor("GET /?agent=true -> 200");
