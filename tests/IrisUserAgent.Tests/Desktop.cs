@@ -214,7 +214,7 @@ namespace IrisUserAgent.Tests
             };
             foreach (var setting in settings)
                 values[setting.Split('=')[0]] = setting.Substring(setting.IndexOf('=') + 1);
-            string config = File.ReadAllText(Path.Combine(Bin, "..", "005_IrisUserAgent", "src", "App.config"));
+            string config = File.ReadAllText(Path.Combine(Bin, "..", "IrisUserAgent", "App.config"));
             foreach (var value in values)
                 config = System.Text.RegularExpressions.Regex.Replace(config, $"key=\"{value.Key}\" value=\"[^\"]*\"", $"key=\"{value.Key}\" value=\"{value.Value}\"");
             File.WriteAllText(Path.Combine(folder, "IrisUserAgent.exe.config"), config);

@@ -17,7 +17,7 @@ namespace IrisUserAgent.Tests
         public static string ProtectedAgentConfig(IrisStandIn iris, bool triggerEndSession)
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".config");
-            File.WriteAllText(path, File.ReadAllText(Path.Combine(RunningProgram.Bin, "..", "005_IrisUserAgent", "src", "App.config")));
+            File.WriteAllText(path, File.ReadAllText(Path.Combine(RunningProgram.Bin, "..", "IrisUserAgent", "App.config")));
             var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = path }, ConfigurationUserLevel.None);
             config.AppSettings.Settings["iris:BaseUrl"].Value = iris.Url;
             config.AppSettings.Settings["iris:ClientId"].Value = IrisStandIn.ResourceId;
