@@ -205,7 +205,7 @@ namespace IrisUserAgent
                 else
                 {
                     TimeSpan tsLastCheckCurrentBookingExpired = _lastRun - _lastCheckCurrentBookingExpired;
-                    if (currentBooking.End <= _lastRun || tsLastCheckCurrentBookingExpired.TotalSeconds >= 60)
+                    if (currentBooking.End <= _lastRun || tsLastCheckCurrentBookingExpired.TotalSeconds >= _CHECKCURRENTBOOKINGEXPIREDSECONDS)
                     {
                         _lastCheckCurrentBookingExpired = _lastRun;
                         ResourceBookingRecordDTO currentBooking1 = await GetCurrentBookingAsync(true);
@@ -513,9 +513,9 @@ namespace IrisUserAgent
                             else
                             {
                                 TimeSpan checkProviderAdminTimeSpan = DateTime.Now - _lastCheckProviderAdminNoBooking;
-                                if (checkProviderAdminTimeSpan.TotalMinutes >= 5)
+                                if (checkProviderAdminTimeSpan.TotalMinutes >= _CHECKPROVIDERADMINNOBOOKINGMINUTES)
                                 {
-                                    if (!_providerAdminNotificationDisplayed || checkProviderAdminTimeSpan.TotalMinutes >= 30)
+                                    if (!_providerAdminNotificationDisplayed || checkProviderAdminTimeSpan.TotalMinutes >= _ENFORCECHECKPROVIDERADMINNOBOOKINGMINUTES)
                                     {
                                         _defaultLogger.Trace($"Check 'force authentication' for provider admin: Prompt");
                                         _lastCheckProviderAdminNoBooking = DateTime.Now;

@@ -146,7 +146,7 @@ namespace IrisUserAgent
                 {
                     doAddBookingLog = true;
                 }
-                else if ((DateTime.Now - _lastAddBookingLog).TotalSeconds >= 60)
+                else if ((DateTime.Now - _lastAddBookingLog).TotalSeconds >= _ADDBOOKINGLOGINTERVALSECONDS)
                 {
                     doAddBookingLog = true;
                 }
@@ -182,7 +182,7 @@ namespace IrisUserAgent
                 }
                 else
                 {
-                    _defaultLogger.Trace(string.Format("AddBookingLog cancelled, because it is in time limit of {0} seconds.", 60.ToString()));
+                    _defaultLogger.Trace(string.Format("AddBookingLog cancelled, because it is in time limit of {0} seconds.", _ADDBOOKINGLOGINTERVALSECONDS.ToString()));
                 }
 
                 if (!string.IsNullOrEmpty(_iniBookingStartPath))

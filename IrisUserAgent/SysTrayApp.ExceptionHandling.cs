@@ -667,7 +667,7 @@ namespace IrisUserAgent
 
             _configClientSecret = appSettings.IrisClientSecret;
 
-            _irisApiClient = new Iris.IrisApiClient(appSettings, 5);
+            _irisApiClient = new Iris.IrisApiClient(appSettings, _AUTHENTICATIONTIMEOUTMINUTES);
 
             Guid configClientId = Guid.Empty;
             if (Guid.TryParse(appSettings.IrisClientId, out configClientId))
@@ -692,7 +692,7 @@ namespace IrisUserAgent
             }
 
             _irisAuthClient = new Iris.IrisAuthClient(irisBaseUrl, irisApiUrl, _configClientId, _configClientSecret,
-                5, _irisApiClient.WebProxy);
+                _AUTHENTICATIONTIMEOUTMINUTES, _irisApiClient.WebProxy);
 
             if (!string.IsNullOrEmpty(irisBaseUrl) && !irisBaseUrl.Contains("localhost"))
             {
